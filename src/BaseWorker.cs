@@ -63,8 +63,7 @@ namespace Workers
         {
             try
             {
-                if (_isParallelLocked) { return; }
-                if (!IsParallel) { _isParallelLocked = true; }
+                if (System.Threading.Interlocked.CompareExchange(ref _isParallelLocked, !IsParallel, false)) { return; }
 
                 Elapsed();
             }
