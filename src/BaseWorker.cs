@@ -6,13 +6,13 @@ namespace Workers
 {
     public abstract class BaseWorker : IDisposable
     {
-        private readonly Timer Timer;
+        private readonly Timer _timer;
         private bool _isParallelLocked;
         private bool _isDisposed;
 
         public string Name { get; private set; }
-        public bool Enabled => Timer?.Enabled ?? false;
-        public double Interval => Timer?.Interval ?? 0;
+        public bool Enabled => _timer?.Enabled ?? false;
+        public double Interval => _timer?.Interval ?? 0;
         public bool IsParallel { get; set; }
 
         protected BaseWorker(string name, TimeSpan interval, bool isRunOnInitialization = false)
@@ -21,11 +21,11 @@ namespace Workers
             _isParallelLocked = false;
             IsParallel = false;
 
-            Timer = new Timer
+            _timer = new Timer
             {
                 Interval = interval.TotalMilliseconds
             };
-            Timer.Elapsed += TimerElapsed;
+            _timer.Elapsed += TimerElapsed;
 
             if (isRunOnInitialization)
             {
@@ -35,18 +35,18 @@ namespace Workers
 
         public void Start()
         {
-            if (Timer != null && !Enabled)
+            if (_timer != null && !Enabled)
             {
-                Timer.Start();
+                _timer.Start();
                 Log.Information("Worker started\n  Name: '{Name}'\n  Interval: {Interval} ms", Name, Interval);
             }
         }
 
         public void Stop()
         {
-            if (Timer != null && Enabled)
+            if (_timer != null && Enabled)
             {
-                Timer.Stop();
+                _timer.Stop();
                 Log.Information("Worker '{Name}' stoped", Name);
             }
         }
@@ -83,14 +83,14 @@ namespace Workers
 
             if (disposing)
             {
-                if (Timer != null)
+                if (_timer != null)
                 {
                     Stop();
 
-                    Timer.Elapsed -= TimerElapsed;
+                    _timer.Elapsed -= TimerElapsed;
 
-                    Timer.Close();
-                    Timer.Dispose();
+                    _timer.Close();
+                    _timer.Dispose();
                 }
             }
 
